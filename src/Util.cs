@@ -54,7 +54,7 @@ namespace CleanChat_AutoClearChannel
         /// Replies to a command. In a server, the reply goes to the author by DM unless that
         /// guild's settings force public replies. A guild with no settings row gets a DM.
         /// </summary>
-        public static async void sendEmbed(CommandContext context, String content, bool success, List<EmbedFieldBuilder> fields = null)
+        public static async void sendEmbed(CommandContext context, String content, bool success = false, List<EmbedFieldBuilder> fields = null)
         {
             string command = context.Message.Content;
 

@@ -32,9 +32,10 @@ namespace CleanChat_AutoClearChannel.Commands
                 // howMany counts fetched messages before filtering, so fewer than howMany may be
                 // deleted.
                 var msgs = await tc.GetMessagesAsync(howMany).FlattenAsync();
+                msgs = msgs.Where(msg => msg.Id != this.Context.Message.Id);
                 originalCount = msgs.Count();
                 // 1209600 seconds is 14 days (14 × 86400); older or pinned messages are dropped
-                // here and the invoking message is kept out of the delete.
+                // here.
                 msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
                 await tc.DeleteMessagesAsync(msgs);
 
@@ -113,14 +114,12 @@ namespace CleanChat_AutoClearChannel.Commands
                 Util.sendEmbed(this.Context, "You can at maximum delete 100 messages per execution, and you can at minumum delete 2 messages using this command");
                 return;
             }
-            // The filter is lowercased, but message content is compared as-is, so the match is
-            // case-sensitive against the lowered text.
             arg = arg.ToLower().Trim();
             var c = Context.Channel;
             if (c is ITextChannel tc) {
                 int originalCount;
                 var msgs = await tc.GetMessagesAsync(howMany).FlattenAsync();
-                msgs = ApplyFilter(arg, msgs);
+                msgs = ApplyFilter(arg, msgs.Where(msg => msg.Id != Context.Message.Id));
                 if (msgs.Count() == 0) return;
                 originalCount = msgs.Count();
                 msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
@@ -140,11 +139,11 @@ namespace CleanChat_AutoClearChannel.Commands
         private IEnumerable<IMessage> ApplyFilter(string arg, IEnumerable<IMessage> msgs)
         {
             if (arg.StartsWith("contains:")) {
-                msgs = msgs.Where(msg => msg.Content.Contains(arg.Substring(9)));
+                msgs = msgs.Where(msg => msg.Content.Contains(arg.Substring(9), StringComparison.OrdinalIgnoreCase));
             } else if (arg.StartsWith("startswith:")) {
-                msgs = msgs.Where(msg => msg.Content.StartsWith(arg.Substring(11)));
+                msgs = msgs.Where(msg => msg.Content.StartsWith(arg.Substring(11), StringComparison.OrdinalIgnoreCase));
             } else if (arg.StartsWith("endswith:")) {
-                msgs = msgs.Where(msg => msg.Content.EndsWith(arg.Substring(9)));
+                msgs = msgs.Where(msg => msg.Content.EndsWith(arg.Substring(9), StringComparison.OrdinalIgnoreCase));
             } else if (arg.StartsWith("withimage")) {
                 msgs = msgs.Where(msg => msg.Attachments.Count > 0);
             } else if (arg.StartsWith("withoutimage")) {
@@ -153,7 +152,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 arg = arg.Substring(6);
                 // A one-second match timeout bounds each message's regex evaluation; an invalid
                 // pattern throws here.
-                Regex r = new Regex(arg, RegexOptions.None, TimeSpan.FromSeconds(1));
+                Regex r = new Regex(arg, RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1));
                 msgs = msgs.Where(msg => IsRegexMatch(r, msg.Content));
             } else {
                 // An unknown filter posts the list of valid filters and yields an empty set, so

@@ -24,11 +24,9 @@ namespace CleanChat_AutoClearChannel.Commands
                     foreach(AutoClearChannel act in context.autoClearChannels.Where(_ => _.autoClearChannelEnabled && _.guildID == Context.Guild.Id)) {
 
                         // A channel that can no longer be resolved is dropped from the listing and
-                        // marked for removal.
+                        // its row removed.
                         var ch = Program.idutl.getChannel(act.guildID, act.channelID);
                         if (ch == null) {
-                            // No SaveChanges runs in this context, so the removal is discarded
-                            // when the context is disposed.
                             context.autoClearChannels.Remove(act);
                             continue;
                         }
@@ -38,6 +36,7 @@ namespace CleanChat_AutoClearChannel.Commands
                         result += "    ↳ Auto Clears Channel After: `" + Util.getFormattedTimeString(act.autoClearChannelValue) + "`\n";
 
                     }
+                    context.SaveChanges();
                 }
             }
             Util.sendEmbed(Context, result, true);
