@@ -40,9 +40,10 @@ namespace CleanChat_AutoClearChannel.MessageHandling
             var now = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             using (var db = new DataModelContext())
             {
+                var enabled = db.autoClearChannels.Where(a => a.autoClearChannelEnabled).Select(a => a.channelID).ToList();
                 foreach (var record in db.scheduledMessages.Where(m => m.expire <= now).ToList())
                 {
-                    if (forgetDisabled && !db.autoClearChannels.Any(a => a.channelID == record.channelID && a.autoClearChannelEnabled))
+                    if (forgetDisabled && !enabled.Contains(record.channelID))
                     {
                         db.scheduledMessages.Remove(record);
                         continue;

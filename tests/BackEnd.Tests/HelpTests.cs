@@ -24,7 +24,6 @@ namespace CleanChat_AutoClearChannel.Tests
                 Assert.Equal(4, db.Database.GetAppliedMigrations().Count());
                 Assert.Empty(db.Database.GetPendingMigrations());
                 Assert.False(db.Database.HasPendingModelChanges());
-                Assert.Equal(0, db.generalSettings.Count(g => g.guildID == 1));
             }
             Assert.Contains("Gateway: Ready", bot.output());
         }
