@@ -33,7 +33,7 @@ namespace CleanChat_AutoClearChannel
             {
                 // Each piece holds up to 1995 characters plus one newline, which stays under the
                 // limit. A single line over that budget is still sent as one piece on its own.
-                if ((buildingMessage + split).Length <= 1995)
+                if (buildingMessage == "" || (buildingMessage + split).Length <= 1995)
                 {
                     buildingMessage += split + "\n";
                 }
@@ -80,7 +80,10 @@ namespace CleanChat_AutoClearChannel
             foreach (ulong id in context.Message.MentionedRoleIds)
             {
                 IRole role = Program.idutl.getRole(context.Guild.Id, id);
-                command = command.Replace("<@&" + id.ToString() + ">", "@" + role.Name);
+                if (role != null)
+                {
+                    command = command.Replace("<@&" + id.ToString() + ">", "@" + role.Name);
+                }
             }
 
             if (!(context.Channel is IDMChannel))
@@ -98,7 +101,7 @@ namespace CleanChat_AutoClearChannel
                 sendEmbed(dmchn, content, success, command, fields);
             }else
             {
-                sendEmbed(context.Channel, content, success, command, null);
+                sendEmbed(context.Channel, content, success, command, fields);
             }
         }
         public static void sendEmbed(IMessageChannel chn, String content, bool success, string command, List<EmbedFieldBuilder> fields = null)

@@ -84,7 +84,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 Util.sendEmbed(this.Context, "You can at maximum delete 100 messages per execution, and you can at minumum delete 2 messages using this command.");
                 return;
             }
-            arg = arg.ToLower().Trim();
+            arg = arg.Trim();
             var c = Context.Channel;
             if (c is ITextChannel tc) {
                 int originalCount;
@@ -114,7 +114,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 Util.sendEmbed(this.Context, "You can at maximum delete 100 messages per execution, and you can at minumum delete 2 messages using this command");
                 return;
             }
-            arg = arg.ToLower().Trim();
+            arg = arg.Trim();
             var c = Context.Channel;
             if (c is ITextChannel tc) {
                 int originalCount;
@@ -138,17 +138,17 @@ namespace CleanChat_AutoClearChannel.Commands
         /// </summary>
         private IEnumerable<IMessage> ApplyFilter(string arg, IEnumerable<IMessage> msgs)
         {
-            if (arg.StartsWith("contains:")) {
+            if (arg.StartsWith("contains:", StringComparison.OrdinalIgnoreCase)) {
                 msgs = msgs.Where(msg => msg.Content.Contains(arg.Substring(9), StringComparison.OrdinalIgnoreCase));
-            } else if (arg.StartsWith("startswith:")) {
+            } else if (arg.StartsWith("startswith:", StringComparison.OrdinalIgnoreCase)) {
                 msgs = msgs.Where(msg => msg.Content.StartsWith(arg.Substring(11), StringComparison.OrdinalIgnoreCase));
-            } else if (arg.StartsWith("endswith:")) {
+            } else if (arg.StartsWith("endswith:", StringComparison.OrdinalIgnoreCase)) {
                 msgs = msgs.Where(msg => msg.Content.EndsWith(arg.Substring(9), StringComparison.OrdinalIgnoreCase));
-            } else if (arg.StartsWith("withimage")) {
+            } else if (arg.StartsWith("withimage", StringComparison.OrdinalIgnoreCase)) {
                 msgs = msgs.Where(msg => msg.Attachments.Count > 0);
-            } else if (arg.StartsWith("withoutimage")) {
+            } else if (arg.StartsWith("withoutimage", StringComparison.OrdinalIgnoreCase)) {
                 msgs = msgs.Where(msg => msg.Attachments.Count == 0);
-            } else if (arg.StartsWith("regex:")) {
+            } else if (arg.StartsWith("regex:", StringComparison.OrdinalIgnoreCase)) {
                 arg = arg.Substring(6);
                 // A one-second match timeout bounds each message's regex evaluation; an invalid
                 // pattern throws here.

@@ -99,7 +99,7 @@ namespace CleanChat_AutoClearChannel.MessageHandling
 
                     lastDeletion = now;
 
-                    if (deletedMessages.Count > 0) Program.scheduler.DeleteDatapointsAsync(deletedMessages);
+                    if (deletedMessages.Count > 0) await Program.scheduler.DeleteDatapointsAsync(deletedMessages);
 
                     // Read after removing records so that handled messages do not set the next
                     // wake-up time.

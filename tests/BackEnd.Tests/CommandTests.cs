@@ -69,6 +69,12 @@ namespace CleanChat_AutoClearChannel.Tests
             await bot.command("purge 4 <@" + bot.member + "> contains:x");
             await waitGone(bot.general, match);
             await assertLeft(bot.general, other, owners);
+
+            var letters = await bot.post(bot.general, bot.member, "abc");
+            var number = await bot.post(bot.general, bot.member, "123");
+            await bot.command("purge 4 <@" + bot.member + "> regex:^\\D+$");
+            await waitGone(bot.general, letters);
+            await assertLeft(bot.general, number);
         }
 
         [Fact]
@@ -93,6 +99,11 @@ namespace CleanChat_AutoClearChannel.Tests
             await bot.command("purge 3 regex:^abc\\d+$");
             await waitGone(bot.general, digits);
             await assertLeft(bot.general, letters);
+
+            var number = await bot.post(bot.general, bot.member, "456");
+            await bot.command("purge 4 regex:^\\D+$");
+            await waitGone(bot.general, letters);
+            await assertLeft(bot.general, number);
         }
 
         [Fact]
