@@ -200,55 +200,55 @@ namespace CleanChat_AutoClearChannel
             Regex numR = new Regex(@"\d+");
             Regex strR = new Regex("[a-zA-Z]+");
 
-            // Splitting on digits leaves the letter clusters in nums, and splitting on letters
-            // leaves the digit clusters in strs. For "1h30m" this gives nums = ["h","m"] and strs
-            // = ["1","30"] once empties are dropped.
-            string[] nums = numR.Split(time);
-            string[] strs = strR.Split(time);
+            // Splitting on digits leaves the letter clusters in units, and splitting on letters
+            // leaves the digit clusters in amounts. For "1h30m" this gives units = ["h","m"] and
+            // amounts = ["1","30"] once empties are dropped.
+            string[] units = numR.Split(time);
+            string[] amounts = strR.Split(time);
 
-            nums = nums.Where(x => !string.IsNullOrEmpty(x)).ToArray();
-            strs = strs.Where(x => !string.IsNullOrEmpty(x)).ToArray();
+            units = units.Where(x => !string.IsNullOrEmpty(x)).ToArray();
+            amounts = amounts.Where(x => !string.IsNullOrEmpty(x)).ToArray();
 
             // Each unit must pair with exactly one number by position, so unequal counts are
             // rejected.
-            if (nums.Length != strs.Length)
+            if (units.Length != amounts.Length)
             {
                 throw new Exception("Invalid time string. Not equal clusters of numbers and letters!");
             }
             long ms = 0;
-            for (int i = 0; i < nums.Length; i++)
+            for (int i = 0; i < units.Length; i++)
             {
-                switch (nums[i].ToLower())
+                switch (units[i].ToLower())
                 {
                     case "ms":
                     case "millisecond":
                     case "milliseconds":
-                        ms += long.Parse(strs[i]);
+                        ms += long.Parse(amounts[i]);
                         break;
                     case "s":
                     case "second":
                     case "seconds":
-                        ms += long.Parse(strs[i]) * 1000;
+                        ms += long.Parse(amounts[i]) * 1000;
                         break;
                     case "m":
                     case "minute":
                     case "minutes":
-                        ms += long.Parse(strs[i]) * 1000 * 60;
+                        ms += long.Parse(amounts[i]) * 1000 * 60;
                         break;
                     case "h":
                     case "hour":
                     case "hours":
-                        ms += long.Parse(strs[i]) * 1000 * 60 * 60;
+                        ms += long.Parse(amounts[i]) * 1000 * 60 * 60;
                         break;
                     case "d":
                     case "day":
                     case "days":
-                        ms += long.Parse(strs[i]) * 1000 * 60 * 60 * 24;
+                        ms += long.Parse(amounts[i]) * 1000 * 60 * 60 * 24;
                         break;
                     case "w":
                     case "week":
                     case "weeks":
-                        ms += long.Parse(strs[i]) * 1000 * 60 * 60 * 24 * 7;
+                        ms += long.Parse(amounts[i]) * 1000 * 60 * 60 * 24 * 7;
                         break;
                     // An unrecognised unit adds nothing, so "5x" returns 0.
                     default:
