@@ -26,8 +26,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 Util.sendEmbed(this.Context, "You can at maximum delete 100 messages per execution, and you can at minumum delete 2 messages using this command");
                 return;
             }
-            var c = Context.Channel;
-            if (c is ITextChannel tc) {
+            if (Context.Channel is ITextChannel tc) {
                 int originalCount;
                 // howMany counts fetched messages before filtering, so fewer than howMany may be
                 // deleted.
@@ -36,7 +35,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 originalCount = msgs.Count();
                 // 1209600 seconds is 14 days (14 × 86400); older or pinned messages are dropped
                 // here.
-                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
+                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
                 await tc.DeleteMessagesAsync(msgs);
 
                 // msgs is a lazy query, so each Count re-runs the filter; diff is what was fetched
@@ -57,8 +56,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 Util.sendEmbed(this.Context, "You can at maximum delete 100 messages per execution, and you can at minumum delete 2 messages using this command");
                 return;
             }
-            var c = Context.Channel;
-            if (c is ITextChannel tc) {
+            if (Context.Channel is ITextChannel tc) {
                 int originalCount;
                 var msgs = await tc.GetMessagesAsync(howMany).FlattenAsync();
                 // The author filter runs before counting, so diff reports only this user's skipped
@@ -67,7 +65,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 originalCount = msgs.Count();
                 // This overload does not exclude the invoking message, so it can be deleted too
                 // when its author is the target user.
-                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned);
+                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned);
                 await tc.DeleteMessagesAsync(msgs);
 
                 int diff = originalCount - msgs.Count();
@@ -85,8 +83,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 return;
             }
             arg = arg.Trim();
-            var c = Context.Channel;
-            if (c is ITextChannel tc) {
+            if (Context.Channel is ITextChannel tc) {
                 int originalCount;
                 var msgs = await tc.GetMessagesAsync(howMany).FlattenAsync();
                 // Pinned messages and the invoking message are removed before counting, so diff
@@ -97,7 +94,7 @@ namespace CleanChat_AutoClearChannel.Commands
                 // ApplyFilter has already reported.
                 if (msgs.Count() == 0) return;
                 originalCount = msgs.Count();
-                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned&&msg.Id!=Context.Message.Id);
+                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned&&msg.Id!=Context.Message.Id);
                 await tc.DeleteMessagesAsync(msgs);
 
                 int diff = originalCount - msgs.Count();
@@ -115,14 +112,13 @@ namespace CleanChat_AutoClearChannel.Commands
                 return;
             }
             arg = arg.Trim();
-            var c = Context.Channel;
-            if (c is ITextChannel tc) {
+            if (Context.Channel is ITextChannel tc) {
                 int originalCount;
                 var msgs = await tc.GetMessagesAsync(howMany).FlattenAsync();
                 msgs = ApplyFilter(arg, msgs.Where(msg => msg.Id != Context.Message.Id));
                 if (msgs.Count() == 0) return;
                 originalCount = msgs.Count();
-                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - ((DateTimeOffset)DateTime.UtcNow).ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
+                msgs = msgs.Where(msg => Math.Abs(msg.CreatedAt.ToUnixTimeSeconds() - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) < 1209600 && !msg.IsPinned && msg.Id != this.Context.Message.Id);
                 await tc.DeleteMessagesAsync(msgs);
 
                 int diff = originalCount - msgs.Count();
